@@ -1,5 +1,3 @@
-using torneTec.PmService.DataContracts.ServiceHelper;
-
 namespace torneTec.PlatformManagement.Service
 {
     //================================================================================

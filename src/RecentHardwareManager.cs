@@ -403,6 +403,7 @@ namespace torneTec.PlatformManagement.Service
                     this.activityManagerAccess.ActivityCanceled -= new EventHandler<Svc.Access.ActivityEventArgs>(activityManagerAccess_ActivityCanceled);
 
                     this.activityManagerAccess.Unsubscribe();
+                    this.activityManagerAccess.Dispose();
                     this.activityManagerAccess = null;
                 }
                 #endregion
