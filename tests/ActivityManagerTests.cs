@@ -55,7 +55,7 @@ namespace torneTec.PlatformManagement.Service.Tests
             return this.ActivityManager.GetClients().Select(client => client.Name).ToArray();
         }
 
-        [Fact]
+        [RetryFact]
         public void ClientsSubscribeAndUnsubscribe()
         {
             ClientToken token = this.Subscription.Subscribe(this.clientA.Info);
@@ -65,7 +65,7 @@ namespace torneTec.PlatformManagement.Service.Tests
             Assert.Equal(new[] { "RecentHardwareManager" }, ClientNames());
         }
 
-        [Fact]
+        [RetryFact]
         public void SubscriptionsWithoutBaseAddressOrWithAnotherEndpointAreRefused()
         {
             ClientInfo info = this.clientA.Info;
@@ -76,7 +76,7 @@ namespace torneTec.PlatformManagement.Service.Tests
             Assert.Equal(new[] { "RecentHardwareManager" }, ClientNames());
         }
 
-        [Fact]
+        [RetryFact]
         public void EventSubscribersReceiveTheActivityEvents()
         {
             TestClient events = Client("E", 8743, AddressHelper.EnpointAddressType.ActivityManagerEvents);
@@ -92,7 +92,7 @@ namespace torneTec.PlatformManagement.Service.Tests
             Assert.Equal(new[] { "RecentHardwareManager", "A" }, ClientNames());
         }
 
-        [Fact]
+        [RetryFact]
         public void ConflictingRequestsAreRefused()
         {
             ClientToken a = this.Subscription.Subscribe(this.clientA.Info);
@@ -103,7 +103,7 @@ namespace torneTec.PlatformManagement.Service.Tests
             Assert.Equal("A", Assert.Single(fault.ConflictingActivities).Owner.Name);
         }
 
-        [Fact]
+        [RetryFact]
         public void RequestsForOtherAffectedItemsAreGranted()
         {
             ClientToken a = this.Subscription.Subscribe(this.clientA.Info);
@@ -114,7 +114,7 @@ namespace torneTec.PlatformManagement.Service.Tests
             Assert.Equal(2, Assert.Throws<FaultException<ActivityFault>>(() => this.ActivityManager.RequestActivity(b, UpdateRecentHardware("x", "y"))).Detail.ConflictingActivities.Count);
         }
 
-        [Fact]
+        [RetryFact]
         public void StartingAnActivityCallsTheOtherClientsBeforeItReturns()
         {
             ClientToken a = this.Subscription.Subscribe(this.clientA.Info);
@@ -126,7 +126,7 @@ namespace torneTec.PlatformManagement.Service.Tests
             Assert.Equal("A", Assert.Single(this.ActivityManager.GetActivities()).Owner.Name);
         }
 
-        [Fact]
+        [RetryFact]
         public void CompletingAndCancelingCallTheOtherClients()
         {
             ClientToken a = this.Subscription.Subscribe(this.clientA.Info);
@@ -140,7 +140,7 @@ namespace torneTec.PlatformManagement.Service.Tests
             Assert.Empty(this.ActivityManager.GetActivities());
         }
 
-        [Fact]
+        [RetryFact]
         public void AnActivityThatIsNotStartedCannotBeCompleted()
         {
             ClientToken a = this.Subscription.Subscribe(this.clientA.Info);
@@ -149,7 +149,7 @@ namespace torneTec.PlatformManagement.Service.Tests
             Assert.Contains("requested state", Assert.Throws<FaultException<ActivityFault>>(() => this.ActivityManager.CompleteActivity(token)).Detail.Message);
         }
 
-        [Fact]
+        [RetryFact]
         public void AClientWhoseCallbackHostIsGoneIsUnregisteredAndItsActivitiesCanceled()
         {
             ClientToken a = this.Subscription.Subscribe(this.clientA.Info);

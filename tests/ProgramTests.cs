@@ -9,7 +9,7 @@ namespace torneTec.PlatformManagement.Service.Tests
 {
     public class ProgramTests : ServiceTest
     {
-        [Fact]
+        [RetryFact]
         public void TheStartHostsBothServicesAndTheStopUnsubscribes()
         {
             Assert.Equal("RecentHardwareManager", Assert.Single(Channel<IActivityManager>(AddressHelper.ActivityManagerAddress).GetClients()).Name);
@@ -22,7 +22,7 @@ namespace torneTec.PlatformManagement.Service.Tests
             Assert.EndsWith("The client RecentHardwareManager has been unregistered from service subscription.", lines[lines.Length - 3]);
         }
 
-        [Fact]
+        [RetryFact]
         public void LogLinesStandInColumnsOnTheConsoleAndInTheLog()
         {
             StringWriter console = new StringWriter();

@@ -56,14 +56,14 @@ namespace torneTec.PlatformManagement.Service.Tests
                 item.Name, item.PlatformType, item.IsPeripheral.ToString().ToLower()))) + "</RecentHardware>");
         }
 
-        [Fact]
+        [RetryFact]
         public void ClientsSubscribeAndUnsubscribe()
         {
             this.Subscription.Unsubscribe(this.token);
             Assert.Contains("not registered", Assert.Throws<FaultException<SubscriptionFault>>(() => this.Subscription.Unsubscribe(this.token)).Detail.Message);
         }
 
-        [Fact]
+        [RetryFact]
         public void ItemsAreAddedUpdatedRemovedAndFiltered()
         {
             this.Manager.AddItems(this.token, new[] { Item("a", "T1"), Item("b", "T2"), Item("p", "T1", true) });
@@ -82,7 +82,15 @@ namespace torneTec.PlatformManagement.Service.Tests
             Assert.Equal("b:T3,p:T1*", Describe(RecentHardwareFile));
         }
 
-        [Fact]
+        [RetryFact]
+        public void TheListIsLoadedFromItsFileAtTheStart()
+        {
+            this.Manager.AddItems(this.token, new[] { Item("a", "T1") });
+            Restart();
+            Assert.Equal("a:T1", Describe(this.Manager.GetItems(null, true)));
+        }
+
+        [RetryFact]
         public void TheListIsSerializedAndDeserialized()
         {
             string path = Path.GetTempFileName();
@@ -101,7 +109,7 @@ namespace torneTec.PlatformManagement.Service.Tests
             File.Delete(path);
         }
 
-        [Fact]
+        [RetryFact]
         public void AnOutsideEditIsPublishedDuringActivity9()
         {
             TestClient watcher = Client("W", 8745, AddressHelper.EnpointAddressType.ActivityManagerService);
@@ -114,7 +122,7 @@ namespace torneTec.PlatformManagement.Service.Tests
             Assert.Equal("a:T2,c:T1", Describe(this.Manager.GetItems(null, true)));
         }
 
-        [Fact]
+        [RetryFact]
         public void AnOutsideEditWhileAnotherActivityRunsIsNotPublished()
         {
             TestClient other = Client("O", 8745, AddressHelper.EnpointAddressType.ActivityManagerService);

@@ -69,10 +69,21 @@ namespace torneTec.PlatformManagement.Service.Tests
             Thread.Sleep(200);
             this.program.Dispose();
             this.program = null;
+            this.factories.Clear();
+            this.channels.Clear();
+        }
+
+        protected void Restart()
+        {
+            Stop();
+            this.program = new Program();
         }
 
         public void Dispose()
         {
+            // Closes the sockets of connections that Mono's listener lost, so that calls waiting on them fail.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             if (null != this.program)
             {
                 Stop();

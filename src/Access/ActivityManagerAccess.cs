@@ -15,7 +15,7 @@ namespace torneTec.PlatformManagement.Service.Access
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
     public sealed class ActivityManagerAccess : IActivityManagerCallbackService, IDisposable
     {
-        internal const int MonoListenerPause = 10;
+        private const int MonoListenerPause = 10;
 
         private ClientInfo clientInfo;
         private ClientToken clientToken;
@@ -60,25 +60,25 @@ namespace torneTec.PlatformManagement.Service.Access
 
         public void Unsubscribe()
         {
-            Call(this.subscriptionFactory, subscription => { subscription.Unsubscribe(this.clientToken); return true; });
+            TryCall(this.subscriptionFactory, subscription => subscription.Unsubscribe(this.clientToken));
         }
 
         public bool RequestActivity(ActivityInfo activityInfo, out ActivityToken token)
         {
             ActivityToken granted = null;
-            bool result = TryCall(activityManager => granted = activityManager.RequestActivity(this.clientToken, activityInfo));
+            bool result = TryCall(this.activityManagerFactory, activityManager => granted = activityManager.RequestActivity(this.clientToken, activityInfo));
             token = granted;
             return result;
         }
 
         public bool StartActivity(ActivityToken token)
         {
-            return TryCall(activityManager => activityManager.StartActivity(token));
+            return TryCall(this.activityManagerFactory, activityManager => activityManager.StartActivity(token));
         }
 
         public void CompleteActivity(ActivityToken token)
         {
-            TryCall(activityManager => activityManager.CompleteActivity(token));
+            TryCall(this.activityManagerFactory, activityManager => activityManager.CompleteActivity(token));
         }
 
         /// <summary>
@@ -89,11 +89,11 @@ namespace torneTec.PlatformManagement.Service.Access
             return Call(this.activityManagerFactory, activityManager => activityManager.GetActivities().Where(predicate).ToList());
         }
 
-        private bool TryCall(Action<IActivityManager> call)
+        private static bool TryCall<TChannel>(ChannelFactory<TChannel> factory, Action<TChannel> call)
         {
             try
             {
-                Call(this.activityManagerFactory, activityManager => { call(activityManager); return true; });
+                Call(factory, channel => { call(channel); return true; });
                 return true;
             }
             catch (Exception)
