@@ -28,6 +28,16 @@ namespace torneTec.PlatformManagement.Service.Tests
         private readonly List<TestClient> clients = new List<TestClient>();
         private Program program;
 
+        /// <summary>
+        /// Closes the sockets of connections that Mono's listener lost, so that the calls waiting on them fail
+        /// (even in Open, which has no timeout) and the test runs once more.
+        /// </summary>
+        private static readonly Timer lostConnectionCollector = new Timer(state =>
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+        }, null, 3000, 3000);
+
         protected ServiceTest()
         {
             if (File.Exists(RecentHardwareFile))
@@ -81,9 +91,6 @@ namespace torneTec.PlatformManagement.Service.Tests
 
         public void Dispose()
         {
-            // Closes the sockets of connections that Mono's listener lost, so that calls waiting on them fail.
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
             if (null != this.program)
             {
                 Stop();
@@ -118,7 +125,7 @@ namespace torneTec.PlatformManagement.Service.Tests
                 ProcessID = Process.GetCurrentProcess().Id,
             };
             this.host = new ServiceHost(this);
-            this.host.AddServiceEndpoint(contracts[endpoint], new NetTcpBinding(), this.Info.BaseAddress + "/" + this.Info.EndpointAddress);
+            this.host.AddServiceEndpoint(contracts[endpoint], new NetTcpBinding("ActivityManagerCallbackService"), this.Info.BaseAddress + "/" + this.Info.EndpointAddress);
             this.host.Open();
         }
 
