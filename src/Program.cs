@@ -33,7 +33,7 @@ namespace torneTec.PlatformManagement.Service
             this.logHandler = new ServiceLogHandler();
 
             // The endpoints of one host share its port through one binding.
-            NetTcpBinding activityManagerBinding = new NetTcpBinding("PlatformManagementService");
+            NetTcpBinding activityManagerBinding = new NetTcpBinding();
             this.activityManagerHost = new ServiceHost(new ActivityManager(this.logHandler.CreateLogger(typeof(ActivityManager))));
             this.activityManagerHost.AddServiceEndpoint(typeof(IActivityManager), activityManagerBinding, AddressHelper.ActivityManagerAddress);
             this.activityManagerHost.AddServiceEndpoint(typeof(IPmServiceSubscription), activityManagerBinding, AddressHelper.ActivityManagerSubscriptionAddress);
@@ -41,7 +41,7 @@ namespace torneTec.PlatformManagement.Service
             this.activityManagerHost.Open();
 
             // The recent hardware manager subscribes to the activity manager, whose host is open now.
-            NetTcpBinding recentHardwareManagerBinding = new NetTcpBinding("PlatformManagementService");
+            NetTcpBinding recentHardwareManagerBinding = new NetTcpBinding();
             this.recentHardwareManager = new RecentHardwareManager(this.logHandler.CreateLogger(typeof(RecentHardwareManager)));
             this.recentHardwareManagerHost = new ServiceHost(this.recentHardwareManager);
             this.recentHardwareManagerHost.AddServiceEndpoint(typeof(IRecentHardwareManager), recentHardwareManagerBinding, AddressHelper.RecentHardwareManagerAddress);

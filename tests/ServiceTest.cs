@@ -125,7 +125,7 @@ namespace torneTec.PlatformManagement.Service.Tests
                 ProcessID = Process.GetCurrentProcess().Id,
             };
             this.host = new ServiceHost(this);
-            this.host.AddServiceEndpoint(contracts[endpoint], new NetTcpBinding("ActivityManagerCallbackService"), this.Info.BaseAddress + "/" + this.Info.EndpointAddress);
+            this.host.AddServiceEndpoint(contracts[endpoint], new NetTcpBinding(), this.Info.BaseAddress + "/" + this.Info.EndpointAddress);
             this.host.Open();
         }
 

@@ -41,7 +41,7 @@ namespace torneTec.PlatformManagement.Service.Access
                 this.clientInfo.ProcessID = Process.GetCurrentProcess().Id;
 
                 this.callbackHost = new ServiceHost(this);
-                this.callbackHost.AddServiceEndpoint(typeof(IActivityManagerCallbackService), new NetTcpBinding("ActivityManagerCallbackService"),
+                this.callbackHost.AddServiceEndpoint(typeof(IActivityManagerCallbackService), new NetTcpBinding(),
                     string.Format("{0}/{1}", this.clientInfo.BaseAddress, this.clientInfo.EndpointAddress));
                 this.callbackHost.Open();
 
