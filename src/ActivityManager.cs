@@ -153,7 +153,14 @@ namespace torneTec.PlatformManagement.Service
                 }
                 finally
                 {
-                    ((ICommunicationObject)activityManagerCallback).Close();
+                    if (((ICommunicationObject)activityManagerCallback).State == CommunicationState.Faulted)
+                    {
+                        ((ICommunicationObject)activityManagerCallback).Abort();
+                    }
+                    else
+                    {
+                        ((ICommunicationObject)activityManagerCallback).Close();
+                    }
                 }
             }
             catch (System.Exception e)
@@ -196,7 +203,14 @@ namespace torneTec.PlatformManagement.Service
                 }
                 finally
                 {
-                    ((ICommunicationObject)activityManager).Close();
+                    if (((ICommunicationObject)activityManager).State == CommunicationState.Faulted)
+                    {
+                        ((ICommunicationObject)activityManager).Abort();
+                    }
+                    else
+                    {
+                        ((ICommunicationObject)activityManager).Close();
+                    }
                 }
             }
             catch (System.Exception e)
@@ -217,6 +231,8 @@ namespace torneTec.PlatformManagement.Service
             foreach (var activity in activities)
             {
                 activity.State = state;
+                // the publishing that is not waited for sends this state, even when the activity changes again meanwhile
+                var change = new ActivityToken { ID = activity.ID, ActivityInfo = activity.ActivityInfo, Owner = activity.Owner, State = state };
                 foreach (var client in this.registeredClients)
                 {
                     if (this.ClientComparer == null || !this.ClientComparer.Equals(activity.Owner, client))
@@ -229,7 +245,7 @@ namespace torneTec.PlatformManagement.Service
                                 subscribers++;
                             }
                         }
-                        registeredActivities[client].Add(activity);
+                        registeredActivities[client].Add(change);
                     }
                 }
             }
@@ -356,8 +372,16 @@ namespace torneTec.PlatformManagement.Service
                         }
                         if (communicationObject != null)
                         {
-                            communicationObject.Open();
-                            communicationObject.Close();
+                            try
+                            {
+                                communicationObject.Open();
+                                communicationObject.Close();
+                            }
+                            catch
+                            {
+                                communicationObject.Abort();
+                                throw;
+                            }
                         }
                     }
                     catch (System.ArgumentException e)
@@ -631,7 +655,7 @@ namespace torneTec.PlatformManagement.Service
                 this.registeredActivities.Remove(registeredActivity);
                 if (registeredActivity.State.Equals(ActivityState.Started))
                 {
-                    this.OnActivityStateChanged(activity, ActivityState.Canceled);
+                    this.OnActivityStateChanged(registeredActivity, ActivityState.Canceled);
                 }
                 base.LogInfo(string.Format("The activity {0}{1} has been canceled for client {2}.", 
                     activityName, AffectedItemsAsString(registeredActivity), client));

@@ -122,7 +122,7 @@ namespace torneTec.PlatformManagement.Service
                 }
                 catch (Exception Ex)
                 {
-                    Console.WriteLine(Ex.Message);
+                    this.LogWarning(Ex.Message);
                 }
             }
             else
@@ -156,10 +156,11 @@ namespace torneTec.PlatformManagement.Service
             activityInfo.ID = 9;
             activityInfo.Owner = this.clientInfo;
 
-            ActivityToken token;
-            if (this.activityManagerAccess.RequestActivity(activityInfo, out token))
+            // without the activity manager the change is published without activity (as CheckActivities allows it)
+            ActivityToken token = null;
+            if (null == this.activityManagerAccess || this.activityManagerAccess.RequestActivity(activityInfo, out token))
             {
-                if (this.activityManagerAccess.StartActivity(token))
+                if (null == this.activityManagerAccess || this.activityManagerAccess.StartActivity(token))
                 {
                     try
                     {
@@ -186,7 +187,10 @@ namespace torneTec.PlatformManagement.Service
                     }
                     finally
                     {
-                        this.activityManagerAccess.CompleteActivity(token);
+                        if (null != this.activityManagerAccess)
+                        {
+                            this.activityManagerAccess.CompleteActivity(token);
+                        }
                     }
                 }
                 else
@@ -221,7 +225,14 @@ namespace torneTec.PlatformManagement.Service
                     }
                     finally
                     {
-                        (channel as System.ServiceModel.ICommunicationObject).Close();
+                        if ((channel as System.ServiceModel.ICommunicationObject).State == CommunicationState.Faulted)
+                        {
+                            (channel as System.ServiceModel.ICommunicationObject).Abort();
+                        }
+                        else
+                        {
+                            (channel as System.ServiceModel.ICommunicationObject).Close();
+                        }
                     }
                 }
             }
@@ -392,6 +403,7 @@ namespace torneTec.PlatformManagement.Service
             {
 
                 this.recentHardware.EnableRecentHardwareWatching(false);
+                this.recentHardware.RecentHardwareChanged -= recentHardware_RecentHardwareChanged;
 
                 #region Dispose ActivityManagerAccess
 

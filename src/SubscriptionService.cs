@@ -96,8 +96,16 @@ namespace torneTec.PlatformManagement.Service
                         if (client.ClientInfo.EndpointAddress.Equals(AddressHelper.GetEndpointAddress(AddressHelper.EnpointAddressType.ActivityManagerCallbackService)))
                         {
                             ICommunicationObject channel = ChannelFactory<IActivityManagerCallbackService>.CreateChannel(new NetTcpBinding(), new EndpointAddress(endpoint)) as ICommunicationObject;
-                            channel.Open();
-                            channel.Close();
+                            try
+                            {
+                                channel.Open();
+                                channel.Close();
+                            }
+                            catch
+                            {
+                                channel.Abort();
+                                throw;
+                            }
                         }
                     }
                     catch (ArgumentException Ex)

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.ServiceModel;
 using System.Xml.Linq;
 using torneTec.PlatformManagement.Service.Access;
@@ -120,6 +122,27 @@ namespace torneTec.PlatformManagement.Service.Tests
             Assert.Equal("added c; changed a; removed b", this.client.Next());
             Assert.Equal(new[] { "ActivityStarting 9", "ActivityCompleted 9" }, new[] { watcher.Next(), watcher.Next() });
             Assert.Equal("a:T2,c:T1", Describe(this.Manager.GetItems(null, true)));
+        }
+
+        [RetryFact]
+        public void AnOutsideEditIsPublishedWhenTheSubscriptionToTheActivityManagerFailed()
+        {
+            Stop();
+            TcpListener callbackPort = new TcpListener(IPAddress.Any, new System.Uri(AddressHelper.RecentHardwareManagerCallbackAddress).Port);
+            callbackPort.Start();
+            try
+            {
+                Start();
+            }
+            finally
+            {
+                callbackPort.Stop();
+            }
+            Assert.Empty(Channel<IActivityManager>(AddressHelper.ActivityManagerAddress).GetClients());
+
+            this.Subscription.Subscribe(this.client.Info);
+            Edit(RecentHardwareFile, Item("a", "T1"));
+            Assert.Equal("added a; changed ; removed ", this.client.Next());
         }
 
         [RetryFact]

@@ -83,10 +83,15 @@ namespace torneTec.PlatformManagement.Service.Tests
             this.channels.Clear();
         }
 
+        protected void Start()
+        {
+            this.program = new Program();
+        }
+
         protected void Restart()
         {
             Stop();
-            this.program = new Program();
+            Start();
         }
 
         public void Dispose()
