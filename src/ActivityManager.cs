@@ -153,14 +153,7 @@ namespace torneTec.PlatformManagement.Service
                 }
                 finally
                 {
-                    if (((ICommunicationObject)activityManagerCallback).State == CommunicationState.Faulted)
-                    {
-                        ((ICommunicationObject)activityManagerCallback).Abort();
-                    }
-                    else
-                    {
-                        ((ICommunicationObject)activityManagerCallback).Close();
-                    }
+                    CloseChannel((ICommunicationObject)activityManagerCallback);
                 }
             }
             catch (System.Exception e)
@@ -203,14 +196,7 @@ namespace torneTec.PlatformManagement.Service
                 }
                 finally
                 {
-                    if (((ICommunicationObject)activityManager).State == CommunicationState.Faulted)
-                    {
-                        ((ICommunicationObject)activityManager).Abort();
-                    }
-                    else
-                    {
-                        ((ICommunicationObject)activityManager).Close();
-                    }
+                    CloseChannel((ICommunicationObject)activityManager);
                 }
             }
             catch (System.Exception e)
@@ -372,16 +358,7 @@ namespace torneTec.PlatformManagement.Service
                         }
                         if (communicationObject != null)
                         {
-                            try
-                            {
-                                communicationObject.Open();
-                                communicationObject.Close();
-                            }
-                            catch
-                            {
-                                communicationObject.Abort();
-                                throw;
-                            }
+                            ProbeChannel(communicationObject);
                         }
                     }
                     catch (System.ArgumentException e)

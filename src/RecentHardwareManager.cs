@@ -225,14 +225,7 @@ namespace torneTec.PlatformManagement.Service
                     }
                     finally
                     {
-                        if ((channel as System.ServiceModel.ICommunicationObject).State == CommunicationState.Faulted)
-                        {
-                            (channel as System.ServiceModel.ICommunicationObject).Abort();
-                        }
-                        else
-                        {
-                            (channel as System.ServiceModel.ICommunicationObject).Close();
-                        }
+                        CloseChannel(channel as System.ServiceModel.ICommunicationObject);
                     }
                 }
             }

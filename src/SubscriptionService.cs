@@ -96,16 +96,7 @@ namespace torneTec.PlatformManagement.Service
                         if (client.ClientInfo.EndpointAddress.Equals(AddressHelper.GetEndpointAddress(AddressHelper.EnpointAddressType.ActivityManagerCallbackService)))
                         {
                             ICommunicationObject channel = ChannelFactory<IActivityManagerCallbackService>.CreateChannel(new NetTcpBinding(), new EndpointAddress(endpoint)) as ICommunicationObject;
-                            try
-                            {
-                                channel.Open();
-                                channel.Close();
-                            }
-                            catch
-                            {
-                                channel.Abort();
-                                throw;
-                            }
+                            ProbeChannel(channel);
                         }
                     }
                     catch (ArgumentException Ex)
@@ -136,6 +127,38 @@ namespace torneTec.PlatformManagement.Service
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// Opens and closes the channel to check that its service is reachable; a channel that fails is aborted.
+        /// </summary>
+        protected static void ProbeChannel(ICommunicationObject channel)
+        {
+            try
+            {
+                channel.Open();
+                channel.Close();
+            }
+            catch
+            {
+                channel.Abort();
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Closes the channel, or aborts it where it is faulted: closing it then would throw and hide the call's error.
+        /// </summary>
+        protected static void CloseChannel(ICommunicationObject channel)
+        {
+            if (channel.State == CommunicationState.Faulted)
+            {
+                channel.Abort();
+            }
+            else
+            {
+                channel.Close();
+            }
         }
 
         protected void UnregisterInternal(ClientToken client)
