@@ -153,7 +153,7 @@ namespace torneTec.PlatformManagement.Service
             var activityInfo = new ActivityInfo();
 
             activityInfo.Description = "Update RecentHardware";
-            activityInfo.ID = 9;
+            activityInfo.ID = (int)Activity.UpdateRecentHardware;
             activityInfo.Owner = this.clientInfo;
 
             // without the activity manager the change is published without activity (as CheckActivities allows it)
