@@ -115,7 +115,7 @@ namespace torneTec.PlatformManagement.Service
                     conflictingActivities.Add(activity.ActivityInfo);
                     detailedMessageBuilder.AppendLine(
                         string.Format("Activity {0}{1} is already granted for client {2}.",
-                        Enum.GetName(typeof(Activity), activity.ActivityInfo.ID), AffectedItemsAsString(activity), client)); ;
+                        Enum.GetName(typeof(Activity), activity.ActivityInfo.ID), AffectedItemsAsString(activity), client));
                 });
             }
             var detailedMessage = detailedMessageBuilder.ToString();

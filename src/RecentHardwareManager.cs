@@ -143,9 +143,7 @@ namespace torneTec.PlatformManagement.Service
 
             recentHardwareFault.Message = message;
 
-            FaultException<RecentHardwareFault> recentHardwareException = new FaultException<RecentHardwareFault>(recentHardwareFault);
-
-            throw recentHardwareException;
+            throw new FaultException<RecentHardwareFault>(recentHardwareFault);
         }
 
         private void OnRecentHardwareChanged(ClientToken client, RecentHardwareInfo info)
